@@ -164,27 +164,27 @@ internal static class ClientGuard {
 
     // Unknown executable names are corroborated by the product named on the
     // window itself.
-    string blockedTitle = title.Trim();
+    string trimmedTitle = title.Trim();
     // Scan's first pass sends an empty title, so only executable names can match there.
-    if (blockedTitle.Length == 0) { return null; }
+    if (trimmedTitle.Length == 0) { return null; }
     foreach (string[] rule in Rules) {
       // A plain prefix would also match unrelated titles such as "Charles Dickens". The regex
       // requires a version, "Proxy" or a session suffix, for example "Charles 4.6.2 - Session 1".
       bool matches = rule[0] == "Charles"
-          ? CharlesTitle.IsMatch(blockedTitle)
-          : IsTitle(blockedTitle, rule[0]);
+          ? CharlesTitle.IsMatch(trimmedTitle)
+          : IsTitle(trimmedTitle, rule[0]);
       if (matches) {
         return rule[0];
       }
     }
     foreach (string alternate in AlternateTitles) {
-      if (IsTitle(blockedTitle, alternate)) { return "Macro / Debug"; }
+      if (IsTitle(trimmedTitle, alternate)) { return "Macro / Debug"; }
     }
 
     // The last " - " segment names the host application, for example "script.ahk - AutoHotkey".
-    int separator = blockedTitle.LastIndexOf(" - ", StringComparison.Ordinal);
+    int separator = trimmedTitle.LastIndexOf(" - ", StringComparison.Ordinal);
     if (separator >= 0) {
-      string application = blockedTitle.Substring(separator + 3);
+      string application = trimmedTitle.Substring(separator + 3);
       if (IsTitle(application, "AutoHotkey")) { return "AutoHotkey"; }
       if (IsTitle(application, "x64dbg") || IsTitle(application, "x32dbg")) { return "x64dbg"; }
     }
