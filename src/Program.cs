@@ -305,9 +305,8 @@ internal static class ClientGuard {
         try {
           if (mode == "identity") { Say("OK " + MachineId()); return 0; }
           using (Process parent = OpenParent()) {
-            ThreadStart reportClosure = null;
             using (ManualResetEvent closed = new ManualResetEvent(false)) {
-              reportClosure = delegate {
+              ThreadStart reportClosure = delegate {
                 // Wait for the console input to close; a read failure
                 // counts as closed too.
                 try { Console.Read(); } catch (System.IO.IOException) { }
